@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
+using LicenseManager = CustomVKBw.Services.LicenseManager;
 
 namespace CustomVKBw.ViewModels;
 
