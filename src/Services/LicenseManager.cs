@@ -329,7 +329,7 @@ public class LicenseManager : System.ComponentModel.INotifyPropertyChanged
                 return;
 
             // Явный отказ сервера (ключ отозван / просрочен) сжигает кэш.
-            Application.Current?.Dispatcher.Invoke(() =>
+            RunOnUiThread(() =>
             {
                 if (!lsResponse.Valid && !string.IsNullOrEmpty(lsResponse.Error))
                 {
@@ -352,6 +352,12 @@ public class LicenseManager : System.ComponentModel.INotifyPropertyChanged
         }
         catch { }
     }
+
+    /// <summary>
+    /// Kept out of BackgroundValidateAsync, so that method compiles without WPF's assemblies, as in
+    /// the Linux test runs, where a launch past 30 days starts it. With no Application nothing runs.
+    /// </summary>
+    private static void RunOnUiThread(Action action) => Application.Current?.Dispatcher.Invoke(action);
 
     // --- Резервный слой хранения триала в реестре Windows ---
 
