@@ -20,9 +20,8 @@ public abstract class TestData
     {
         var root = Path.Combine(Path.GetTempPath(), "CustomVKBw.Tests." + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
-        // ApplicationData is XDG_CONFIG_HOME on Linux and APPDATA on Windows.
+        // On Linux, where the tests run, ApplicationData is read from XDG_CONFIG_HOME.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
-        Environment.SetEnvironmentVariable("APPDATA", root);
         // Factory presets and the "auto" language follow the UI culture; tests that need another
         // one set it themselves.
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-US");
