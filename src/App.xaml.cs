@@ -156,7 +156,10 @@ namespace CustomVKBw
             contextMenu.Items.Add(new WinForms.ToolStripSeparator());
             contextMenu.Items.Add(_vm.Localization.String("quit"), null, (_, _) => Dispatcher.Invoke(QuitApp));
             
-            _trayIcon!.ContextMenuStrip = contextMenu;
+            // The replaced menu is disposed once the click that may have led here is done with it.
+            var oldMenu = _trayIcon!.ContextMenuStrip;
+            _trayIcon.ContextMenuStrip = contextMenu;
+            if (oldMenu != null) Dispatcher.BeginInvoke(new Action(oldMenu.Dispose));
         }
 
         private void EnsureKeyboardWindowAndHotkeys()

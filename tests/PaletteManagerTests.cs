@@ -103,5 +103,7 @@ public class PaletteManagerTests : TestData
         Assert.Equal(16, pm.Palettes.Count);
         Assert.Single(pm.Palettes, p => p.IsMain);
         Assert.Equal(16, new PaletteManager().Palettes.Count);
+        // The unreadable file is kept, so the user's palettes are not erased by the defaults.
+        Assert.Equal("[{ not json", File.ReadAllText(AppStorage.GetFilePath("palettes.json.bak")));
     }
 }

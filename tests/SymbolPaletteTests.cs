@@ -25,4 +25,11 @@ public class SymbolPaletteTests
         Assert.Equal(new[] { "a", "b" }, Symbols("ab"));
         Assert.Equal(new[] { "a", "b", "cd" }, Symbols(SymbolPalette.AppendSymbol("ab", "cd")));
     }
+
+    [Fact]
+    public void SymbolsOutsideTheBasicPlaneAreNotSplit()
+    {
+        Assert.Equal(new[] { "a", "😀" }, new SymbolPalette { BaseCharacters = "a😀" }.BaseSymbolsArray);
+        Assert.Equal(new[] { "😀", "b" }, Symbols("😀b"));
+    }
 }

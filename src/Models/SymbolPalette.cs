@@ -37,7 +37,7 @@ public class SymbolPalette
     public string[] BaseSymbolsArray =>
         string.IsNullOrEmpty(BaseCharacters)
             ? System.Array.Empty<string>()
-            : BaseCharacters.Select(c => c.ToString()).ToArray();
+            : BaseCharacters.EnumerateRunes().Select(r => r.ToString()).ToArray();
 
     [JsonIgnore]
     public string[] CustomSymbolsArray
@@ -46,11 +46,11 @@ public class SymbolPalette
         {
             if (string.IsNullOrEmpty(CustomCharacters)) return System.Array.Empty<string>();
             // When the separator is present, the text is split on it and empty entries are
-            // dropped. Otherwise each char is one symbol, which is the form that older stored
-            // strings use.
+            // dropped. Otherwise each character (a surrogate pair counts as one) is one symbol,
+            // which is the form that older stored strings use.
             if (CustomCharacters.Contains(SymbolSeparator))
                 return CustomCharacters.Split(SymbolSeparator, System.StringSplitOptions.RemoveEmptyEntries);
-            return CustomCharacters.Select(c => c.ToString()).ToArray();
+            return CustomCharacters.EnumerateRunes().Select(r => r.ToString()).ToArray();
         }
     }
 

@@ -63,7 +63,8 @@ public class PaletteManager : System.ComponentModel.INotifyPropertyChanged
     /// Stored base characters of system palettes are replaced by the factory values matched by
     /// Name, so edits to them do not survive a reload. Custom characters and flags are kept. A
     /// missing, empty, null or malformed file restores the factory defaults, and that also writes a
-    /// new file.
+    /// new file; a file that could not be read is first copied to palettes.json.bak, so the user's
+    /// palettes are not erased.
     /// </summary>
     private void Load()
     {
@@ -87,7 +88,10 @@ public class PaletteManager : System.ComponentModel.INotifyPropertyChanged
                 }
             }
         }
-        catch { }
+        catch
+        {
+            try { File.Copy(StoragePath, StoragePath + ".bak", overwrite: true); } catch { }
+        }
 
         RestoreFactoryDefaults();
     }

@@ -40,7 +40,7 @@ public partial class AboutWindow : Window
         _vm = vm;
         ApplyDarkTheme();
         BuildContent();
-        _vm.Localization.PropertyChanged += (_, e) =>
+        System.ComponentModel.PropertyChangedEventHandler onLanguageChanged = (_, e) =>
         {
             // The event may be raised off the UI thread, so the rebuild is marshalled through the
             // Dispatcher. BuildContent replaces every element, including _updateButton and
@@ -48,6 +48,9 @@ public partial class AboutWindow : Window
             if (e.PropertyName == "CurrentLanguage")
                 Dispatcher.Invoke(BuildContent);
         };
+        _vm.Localization.PropertyChanged += onLanguageChanged;
+        // The view model outlives the window, so the handler goes with the window.
+        Closed += (_, _) => _vm.Localization.PropertyChanged -= onLanguageChanged;
     }
 
     private static SolidColorBrush Brush(Color c) => new(c);
@@ -429,7 +432,7 @@ public partial class AboutWindow : Window
     {
         // A manifest resource name is the default namespace, then the folder, then the file name,
         // joined by dots. A missing resource returns null and the logo is skipped.
-        var stream = Assembly.GetExecutingAssembly()
+        using var stream = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("CustomVKBw.Resources.logo_h_w.png");
         if (stream == null) return null;
 

@@ -727,6 +727,8 @@ public partial class KeyboardView
 
                     // Пересчитываем все слоты после перестановки (ширины в слотах изменились)
                     RecalculateAllSlots(sz, out canvasW, out canvasH);
+                    _reorderCanvas.Width = canvasW;
+                    _reorderCanvas.Height = canvasH;
 
                     // Новая точка отсчёта drag — текущая позиция поднятого элемента
                     _dragElStartX = Canvas.GetLeft(bevel);
@@ -933,17 +935,17 @@ public partial class KeyboardView
     // ── Фиксация перестановки: обновляем палитру из _reorderSymbols ──
     private void CommitReorder()
     {
-        // 🔥 Разделяем: base-символы (строго len=1) и custom (многосимвольные кнопки целиком!)
+        // 🔥 Разделяем: base-символы (один символ, суррогатная пара — тоже) и custom (многосимвольные кнопки целиком!)
         var baseChars = new List<char>();
-        // Custom entries are kept as whole strings, base entries as single chars.
+        // Custom entries are kept as whole strings, base entries as their one or two chars.
         var customChars = new List<string>();
 
         for (int i = 0; i < _reorderSymbols.Count; i++)
         {
             if (_reorderIsCustom[i])
                 customChars.Add(_reorderSymbols[i]); // ← сохраняется как есть!
-            else if (_reorderSymbols[i].Length == 1)
-                baseChars.Add(_reorderSymbols[i][0]);
+            else if (_reorderSymbols[i].Length > 0)
+                baseChars.AddRange(_reorderSymbols[i]);
         }
 
         var newCustom = SymbolPalette.JoinSymbols(customChars);

@@ -1076,13 +1076,13 @@ namespace CustomVKBw.Views
                 // code.
                 Key key = e.Key;
                 if (key == Key.System) key = e.SystemKey;
-                // Codes 16–18 are the generic Shift, Ctrl and Alt virtual keys, and 91/92 are the
-                // left and right Win keys. When a key press is ignored, recording stays on and
-                // e.Handled stays false.
+                // Codes 16–18 are the generic Shift, Ctrl and Alt virtual keys, 160–165 their left
+                // and right forms, which WPF reports, and 91/92 are the left and right Win keys.
+                // When a key press is ignored, recording stays on and e.Handled stays false.
                 int vk = System.Windows.Input.KeyInterop.VirtualKeyFromKey(key);
 
                 // Shift, Ctrl, Alt and the Win keys alone are not a hotkey
-                if ((vk >= 16 && vk <= 18) || vk == 91 || vk == 92)
+                if ((vk >= 16 && vk <= 18) || (vk >= 160 && vk <= 165) || vk == 91 || vk == 92)
                 {
                     return;
                 }
@@ -1436,12 +1436,13 @@ namespace CustomVKBw.Views
                 Height = Helpers.Design.Settings.ControlHeight,
                 FontSize = Helpers.Design.Settings.BodyFontSize,
                 Foreground = TextBrush,
-                SelectedIndex = selectedIndex,
                 Cursor = Cursors.Hand
             };
 
             for (int i = 0; i < labels.Length; i++)
                 combo.Items.Add(new ComboBoxItem { Content = labels[i], Tag = values[i] });
+            // Set once the items exist: an index past the items is not kept.
+            combo.SelectedIndex = selectedIndex;
 
             var style = new Style(typeof(ComboBox));
             var template = new ControlTemplate(typeof(ComboBox));
