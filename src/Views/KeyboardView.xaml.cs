@@ -944,7 +944,7 @@ public partial class KeyboardView
         {
             if (_reorderIsCustom[i])
                 customChars.Add(_reorderSymbols[i]); // ← сохраняется как есть!
-            else if (_reorderSymbols[i].Length > 0)
+            else
                 baseChars.AddRange(_reorderSymbols[i]);
         }
 
