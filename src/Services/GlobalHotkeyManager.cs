@@ -68,7 +68,7 @@ public class GlobalHotkeyManager : IDisposable
             if (conf.IsEmpty) continue;
             // MOD_NOREPEAT (0x4000) — ignore auto-repeat key-down events. Without
             // this, holding the toggle hotkey spams the dispatcher.
-            uint mods = (uint)(conf.Modifiers | 0x4000);
+            uint mods = (uint)(conf.Modifiers | HotkeyConfig.MOD_NOREPEAT);
             // A combination that fails to register, for example one already taken by another
             // program, stays out of the map and never fires.
             if (RegisterHotKey(_hwnd, id, mods, (uint)conf.KeyCode))

@@ -1057,16 +1057,16 @@ namespace CustomVKBw.Views
                 }
 
                 // Modifier bits use the Win32 hotkey values: Alt 1, Ctrl 2, Shift 4, Win 8. The
-                // mask 11 below is Alt|Ctrl|Win, so Shift on its own does not count. For example,
+                // mask below is Alt|Ctrl|Win, so Shift on its own does not count. For example,
                 // Ctrl+Shift+K gives mods 6 and vk 75.
                 int mods = 0;
-                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control)) mods |= 2;
-                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt)) mods |= 1;
-                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift)) mods |= 4;
-                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Windows)) mods |= 8;
+                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control)) mods |= Models.HotkeyConfig.MOD_CTRL;
+                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt)) mods |= Models.HotkeyConfig.MOD_ALT;
+                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift)) mods |= Models.HotkeyConfig.MOD_SHIFT;
+                if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Windows)) mods |= Models.HotkeyConfig.MOD_WIN;
 
                 // Ctrl, Alt or Win is required
-                if ((mods & 11) == 0)
+                if ((mods & (Models.HotkeyConfig.MOD_ALT | Models.HotkeyConfig.MOD_CTRL | Models.HotkeyConfig.MOD_WIN)) == 0)
                 {
                     return;
                 }
