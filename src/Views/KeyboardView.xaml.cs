@@ -552,11 +552,11 @@ public partial class KeyboardView
             canvasW = Math.Max(baseWidth, customWidth); // фиксированная ширина = max из двух
             // Финальный пересчёт с единой containerWidth
             var basePos = ComputeWrapSlots(baseW, itemH, spacing, maxRowW, 0, canvasW,
-                out double _2, out bH);
+                out _, out bH);
             // The custom section starts below the base section's height plus SectionSpacing.
             double customStartY = bH + sz.SectionSpacing;
             var customPos = ComputeWrapSlots(customW, itemH, spacing, maxRowW, customStartY, canvasW,
-                out double _3, out cH);
+                out _, out cH);
 
             // Объединяем: [base, custom + add]
             _slotPositions = new List<(double, double)>(basePos.Count + customPos.Count);
@@ -764,7 +764,7 @@ public partial class KeyboardView
                 };
                 // The pulse resumes after the move animation, with a 20 ms margin, and only if
                 // reorder mode is still on.
-                pulseTimer.Tick += (_, _t) =>
+                pulseTimer.Tick += (_, _) =>
                 {
                     pulseTimer.Stop();
                     if (_isReorderMode) StartPulse(dropEl);
@@ -1047,28 +1047,28 @@ public partial class KeyboardView
         };
 
         // длинное нажатие (LongPressDuration) — войти в reorder-режим
-        DispatcherTimer? lpt = null;  // long-press таймер
+        DispatcherTimer? longPressTimer = null;
 
         // Preview events are used because Button handles MouseLeftButtonDown itself, so the plain
         // event would not arrive.
         button.PreviewMouseLeftButtonDown += (_, _) =>
         {
-            lpt?.Stop();
+            longPressTimer?.Stop();
             // LongPressDuration is in seconds; 0.5 gives a 500 ms interval.
-            lpt = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DragD.LongPressDuration * 1000.0) };
-            lpt.Tick += (_, _) =>
+            longPressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DragD.LongPressDuration * 1000.0) };
+            longPressTimer.Tick += (_, _) =>
             {
                 // One-shot: the timer stops on its first tick.
-                lpt.Stop();
+                longPressTimer.Stop();
                 _isReorderMode = true;
                 RebuildUI();
             };
-            lpt.Start();
+            longPressTimer.Start();
         };
         // Releasing the button or leaving it before the interval cancels the long press, so a
         // normal click only inserts.
-        button.PreviewMouseLeftButtonUp += (_, _) => lpt?.Stop();
-        button.MouseLeave += (_, _) => lpt?.Stop();
+        button.PreviewMouseLeftButtonUp += (_, _) => longPressTimer?.Stop();
+        button.MouseLeave += (_, _) => longPressTimer?.Stop();
 
         // ПКМ — контекстное меню
         button.ContextMenu = new ContextMenu();

@@ -503,9 +503,9 @@ namespace CustomVKBw.Views
                 _vm.PaletteManager.RestoreFactoryDefaults();
                 _vm.HotkeySettings.RestoreDefaults();
                 ReregisterHotkeys();
-                CustomVKBw.Models.SymbolPalette baseOrFirst = _vm.PaletteManager.MainPalette;
-                if (baseOrFirst != null)
-                    _vm.SetActivePalette(baseOrFirst);
+                CustomVKBw.Models.SymbolPalette mainPalette = _vm.PaletteManager.MainPalette;
+                if (mainPalette != null)
+                    _vm.SetActivePalette(mainPalette);
                 BuildPalettesTab();
             }));
             TabContent.Content = panel;
@@ -662,7 +662,7 @@ namespace CustomVKBw.Views
                 btnRow.MouseLeave += (_, _) => btnRow.Background = WinBrushes.Transparent;
 
                 // Centered + and text
-                var innerCenterGrid = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                var innerCenterPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
 
                 // Round plus badge
                 var plusBorder = new Border
@@ -684,16 +684,16 @@ namespace CustomVKBw.Views
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, -1, 0, 0)
                 };
-                innerCenterGrid.Children.Add(plusBorder);
+                innerCenterPanel.Children.Add(plusBorder);
 
-                innerCenterGrid.Children.Add(new TextBlock
+                innerCenterPanel.Children.Add(new TextBlock
                 {
                     Text = _vm.Localization.String("custom_palette"),
                     FontSize = Helpers.Design.Settings.BodyFontSize,
                     Foreground = TextBrush,
                     VerticalAlignment = VerticalAlignment.Center
                 });
-                btnRow.Child = innerCenterGrid;
+                btnRow.Child = innerCenterPanel;
 
                 btnRow.MouseLeftButtonDown += (_, e) =>
                 {
@@ -1469,15 +1469,15 @@ namespace CustomVKBw.Views
                     Mode = System.Windows.Data.BindingMode.TwoWay
                 });
 
-            var t = new ControlTemplate(typeof(System.Windows.Controls.Primitives.ToggleButton));
-            var tGrid = new FrameworkElementFactory(typeof(Border));
+            var toggleTemplate = new ControlTemplate(typeof(System.Windows.Controls.Primitives.ToggleButton));
+            var toggleBorder = new FrameworkElementFactory(typeof(Border));
             // Uses a Transparent background rather than none, so the whole box area takes clicks
             // and not only the arrow glyph.
-            tGrid.SetValue(Border.BackgroundProperty, WinBrushes.Transparent);
-            var tContent = new FrameworkElementFactory(typeof(ContentPresenter));
-            tGrid.AppendChild(tContent);
-            t.VisualTree = tGrid;
-            toggle.SetValue(Control.TemplateProperty, t);
+            toggleBorder.SetValue(Border.BackgroundProperty, WinBrushes.Transparent);
+            var toggleContent = new FrameworkElementFactory(typeof(ContentPresenter));
+            toggleBorder.AppendChild(toggleContent);
+            toggleTemplate.VisualTree = toggleBorder;
+            toggle.SetValue(Control.TemplateProperty, toggleTemplate);
 
             var arrow = new FrameworkElementFactory(typeof(TextBlock));
             arrow.SetValue(TextBlock.TextProperty, "▾");
