@@ -255,7 +255,7 @@ namespace CustomVKBw
                     {
                         // Invoke rethrows here, so a bad format string is also swallowed by the
                         // catch below.
-                        var msg = string.Format(_vm!.Localization.String("update_available_prompt")!,
+                        var msg = string.Format(_vm!.Localization.String("update_available_prompt"),
                                                 update.Version);
                         if (MessageBox.Show(msg, "EasyGlifi",
                                             MessageBoxButton.YesNo, MessageBoxImage.Information)

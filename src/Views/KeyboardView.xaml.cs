@@ -1140,16 +1140,14 @@ public partial class KeyboardView
             RenderTransformOrigin = new Point(0.5, 0.5)
         };
 
-        // MaxLength caps both typed and pasted input.
-        var addMaxChars = Bd.MaxCustomSymbolLength;  // лимит символов на кастомную кнопку
-
         var textField = new TextBox
         {
             Width = sz.ButtonSide * sz.TextFieldWidthMultiplier + sz.TextFieldWidthExtra,
             Height = sz.ButtonSide,
             FontSize = sz.FontSize,
             FontFamily = new FontFamily(Typo.FontFamily),
-            MaxLength = addMaxChars,  // ← ограничение ввода
+            // MaxLength caps both typed and pasted input.
+            MaxLength = Bd.MaxCustomSymbolLength,  // лимит символов на кастомную кнопку
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
             Background = System.Windows.Media.Brushes.Transparent,

@@ -476,19 +476,17 @@ namespace CustomVKBw.Views
 
             if (scrollToFrame != null)
             {
-                var target = scrollToFrame;
-                var tbToFocus = newPaletteTextBox;
                 // Posted at Loaded priority because the new elements have not been laid out yet.
                 // BringIntoView and Focus need a measured tree.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    target.BringIntoView();
+                    scrollToFrame.BringIntoView();
                     // The box is only set in creation mode, where the caret goes straight into the
                     // new name box.
-                    if (tbToFocus != null)
+                    if (newPaletteTextBox != null)
                     {
-                        tbToFocus.Focus();
-                        System.Windows.Input.Keyboard.Focus(tbToFocus);
+                        newPaletteTextBox.Focus();
+                        System.Windows.Input.Keyboard.Focus(newPaletteTextBox);
                     }
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             }
