@@ -226,17 +226,17 @@ public class KeyboardViewModel : INotifyPropertyChanged
             return;
         }
 
-        var target2 = PaletteManager.Palettes.FirstOrDefault(p => p.Id == ap.Id);
-        if (target2 != null)
+        var baseTarget = PaletteManager.Palettes.FirstOrDefault(p => p.Id == ap.Id);
+        if (baseTarget != null)
         {
-            int idx = target2.BaseCharacters.IndexOf(letter, StringComparison.Ordinal);
+            int idx = baseTarget.BaseCharacters.IndexOf(letter, StringComparison.Ordinal);
             if (idx >= 0)
             {
                 // Removing letter.Length characters deletes a multi-char symbol whole. For
                 // example, "aXYb" with "XY" at index 1 becomes "ab".
-                target2.BaseCharacters = target2.BaseCharacters.Remove(idx, letter.Length);
+                baseTarget.BaseCharacters = baseTarget.BaseCharacters.Remove(idx, letter.Length);
                 // An edited palette is no longer marked as a system palette.
-                target2.IsSystem = false;
+                baseTarget.IsSystem = false;
                 PaletteManager.NotifyChanged();
             }
         }
